@@ -1,5 +1,5 @@
 using System;
-using Celeste.Mod.ScuffedHelper.ScuffedHelperCode;
+using ScuffedHelperCode;
 using MonoMod.ModInterop;
 
 namespace Celeste.Mod.ScuffedHelper;
@@ -37,7 +37,6 @@ public class ScuffedHelperModule : EverestModule
         ScuffedHelperCode.RandomSpinner.Load();
         // Records level load time, which drives the animated block background.
         On.Celeste.Level.LoadLevel += Mod_LoadLevel;
-        // This Die hook has no counterpart in Unload.
         On.Celeste.Player.Die += MovableRespawn.Mod_PlayerDie;
         On.Celeste.Water.Ray.Reset += FourSurfaceWater.CustomSurface.Mod_RayReset;
     }
@@ -50,6 +49,7 @@ public class ScuffedHelperModule : EverestModule
         FourSurfaceWater.Unload();
         ScuffedHelperCode.RandomSpinner.Unload();
         On.Celeste.Level.LoadLevel -= Mod_LoadLevel;
+        On.Celeste.Player.Die -= MovableRespawn.Mod_PlayerDie;
         On.Celeste.Water.Ray.Reset -= FourSurfaceWater.CustomSurface.Mod_RayReset;
     }
 
