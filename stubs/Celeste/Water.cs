@@ -81,6 +81,7 @@ namespace Celeste
                 int rays = (int)(width * 0.2f);
                 for (int i = 0; i < rays; i++)
                     Rays.Add(new Ray(width));
+                fillStartIndex = 0;
                 rayStartIndex = quads * 6;
                 surfaceStartIndex = (quads + rays) * 6;
                 mesh = new VertexPositionColor[(quads * 2 + rays) * 6];
