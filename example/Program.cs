@@ -115,6 +115,8 @@ for (int i = 0; i < meshes.Count; i++)
     var strip = meshes[i].Skip(meshes[i].Length - water.Surfaces[i].Width / 4 * 6).ToArray();
     Console.WriteLine($"surface facing {water.Surfaces[i].Outwards}: {meshes[i].Length} vertices, strip colour {strip[0].Color}, strip spans x {strip.Min(v => v.Position.X):0.0}..{strip.Max(v => v.Position.X):0.0}, y {strip.Min(v => v.Position.Y):0.0}..{strip.Max(v => v.Position.Y):0.0}");
 }
+var rayTops = meshes[1].Skip(water.Surfaces[1].Width / 4 * 6).Take(water.Surfaces[1].Rays.Count * 6).Where((_, i) => i % 6 == 0).ToList();
+Console.WriteLine($"left surface rays drawn in its own colours: {rayTops.Count(c => c.Color.G == 0 && c.Color.B == 0)} red, {rayTops.Count(c => c.Color.R == 0 && c.Color.B == 0)} green, of {rayTops.Count}");
 Draw.Drawn.Clear();
 water.RenderDisplacement();
 pool.RenderDisplacement();
@@ -129,6 +131,7 @@ Console.WriteLine($"marker at {marker.Position} on a platform at {platform.Posit
 platform.MoveTo(platform.Position + new Vector2(24, -8));
 Console.WriteLine($"platform moved to {platform.Position}; marker rode it to {marker.Position}");
 PlayerDeadBody body = player.Die(Vector2.UnitX);
+Console.WriteLine($"player died; the dead body's death action is the marker's {body.DeathAction.Method.Name}");
 Frames(level, 62);
 Player respawned = level.Tracker.GetEntity<Player>();
-Console.WriteLine($"player died; a new player came back at {respawned.Position} (intro {respawned.IntroType}, {respawned.SpriteMode}), screen wiped in: {level.LastWipeIn}");
+Console.WriteLine($"death animation over: a new player came back at {respawned.Position} (intro {respawned.IntroType}, {respawned.SpriteMode}), screen wiped in: {level.LastWipeIn}");
