@@ -374,7 +374,7 @@ namespace Monocle
         private static XmlDocument Load(string xmlPath)
         {
             XmlDocument xml = new XmlDocument();
-            xml.Load(System.IO.Path.Combine(Engine.ContentDirectory, xmlPath));
+            xml.Load(Path.Combine(Engine.ContentDirectory, xmlPath));
             return xml;
         }
 
