@@ -247,12 +247,10 @@ namespace Celeste
     [Tracked]
     public class Strawberry : Entity
     {
-        public EntityID ID;
         private Sprite sprite;
 
         public Strawberry(EntityData data, Vector2 offset, EntityID gid) : base(data.Position + offset)
         {
-            ID = gid;
             Collider = new Hitbox(14f, 14f, -7f, -7f);
         }
 
@@ -301,13 +299,11 @@ namespace Celeste
     public abstract class Platform : Entity
     {
         public Func<Player, Vector2, DashCollisionResults> OnDashCollide;
-        public readonly bool Safe;
         private readonly List<StaticMover> staticMovers = new();
         private Vector2 movementCounter;
 
         public Platform(Vector2 position, bool safe) : base(position)
         {
-            Safe = safe;
         }
 
         public override void Awake(Scene scene)

@@ -34,7 +34,6 @@ namespace Celeste.Mod
 
     public static class Everest
     {
-        public static readonly List<EverestModule> Modules = new();
         /// <summary>Entity name from a [CustomEntity] to the type a level builds for it.</summary>
         public static readonly Dictionary<string, Type> EntityTypes = new();
 
@@ -47,15 +46,10 @@ namespace Celeste.Mod
                 foreach (Entities.CustomEntityAttribute attribute in type.GetCustomAttributes<Entities.CustomEntityAttribute>())
                     foreach (string id in attribute.IDs)
                         EntityTypes[id] = type;
-            Modules.Add(module);
             module.Load();
         }
 
-        public static void Unregister(EverestModule module)
-        {
-            module.Unload();
-            Modules.Remove(module);
-        }
+        public static void Unregister(EverestModule module) => module.Unload();
 
         private static object Create(Type type) => type == null ? null : Activator.CreateInstance(type);
     }
