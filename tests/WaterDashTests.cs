@@ -1,6 +1,7 @@
 using Celeste;
 using Celeste.Mod.ScuffedHelper;
 using Microsoft.Xna.Framework;
+using Monocle;
 using Xunit;
 
 namespace ScuffedHelper.Tests
@@ -31,6 +32,16 @@ namespace ScuffedHelper.Tests
             Assert.All(Level.ParticlesFG.Emitted, particle => Assert.True(particle.Type.Color.B > particle.Type.Color.R));
             player.Die(Vector2.UnitX);
             Assert.False(SetWaterDashesEntity.isWaterDash);
+        }
+
+        [Fact]
+        public void WaterDashParticleIsDrawnInItsColourAndFades()
+        {
+            Player player = SwimmingPlayer(Setter());
+            new WaterDashParticle(Vector2.Zero, Color.Blue, 0.5f, duplicate: false);
+            player.Render();
+            player.Render();
+            Assert.Equal(new[] { Color.Blue * 0.5f, Color.Blue * 0.48f }, Draw.Drawn.FindAll(drawing => drawing.What == "pixel").ConvertAll(drawing => drawing.Color));
         }
 
         [Fact]

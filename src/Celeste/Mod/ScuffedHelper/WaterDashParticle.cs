@@ -34,7 +34,7 @@ namespace Celeste.Mod.ScuffedHelper
 
         public void Render()
         {
-            Draw.Pixel.Draw(pos, Vector2.Zero, new Color(255f, 128f, 255f, 0.5f));
+            Draw.Pixel.Draw(pos, Vector2.Zero, color * opacity);
             opacity -= particleFade;
             if (opacity <= 0f)
             {
