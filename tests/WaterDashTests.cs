@@ -37,7 +37,7 @@ namespace ScuffedHelper.Tests
         [Fact]
         public void WaterDashParticleIsDrawnInItsColourAndFades()
         {
-            Player player = SwimmingPlayer(Setter());
+            Player player = Load();
             new WaterDashParticle(Vector2.Zero, Color.Blue, 0.5f, duplicate: false);
             player.Render();
             player.Render();
