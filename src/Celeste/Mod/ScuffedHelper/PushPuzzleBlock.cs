@@ -253,7 +253,6 @@ namespace Celeste.Mod.ScuffedHelper
             foreach (KeyValuePair<PushPuzzleBlock, Vector2> item in Moves)
             {
                 PushPuzzleBlock key = item.Key;
-                Vector2 value = item.Value;
 				// Records which member is moving so the collision callback can line the group up
 				// relative to it.
 				collidedBlock = key;

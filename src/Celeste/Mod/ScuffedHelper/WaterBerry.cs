@@ -57,7 +57,7 @@ namespace Celeste.Mod.ScuffedHelper
         public override void Update()
         {
             base.Update();
-            if (count == 5)
+            if (count == pixelCount)
             {
                 Rectangle bounds = Collider.Bounds;
                 Random random = new Random();
@@ -76,9 +76,8 @@ namespace Celeste.Mod.ScuffedHelper
                     SpeedMax = -30,
                     Size = 1f
                 };
-                Vector2 position = randomPoint;
                 float direction = -(float)Math.PI / 2; // straight up
-                level.ParticlesFG.Emit(edgeParticle, position, direction);
+                level.ParticlesFG.Emit(edgeParticle, randomPoint, direction);
                 count = 0;
             }
             count++;
