@@ -74,8 +74,7 @@ namespace Celeste.Mod.ScuffedHelper{
             raysContained = data.Bool("containRays", false);
             // Each surface sits 8 pixels inside its edge, measured from the entity origin.
             int offsetVal = 8;
-            DynData<Water> base_data = new DynData<Water>(this);
-            Rectangle fillRect = base_data.Get<Rectangle>("fill");
+            Rectangle fillRect = Data.Get<Rectangle>("fill");
             if (data.Bool("hasTop", false)){
                 // For top and bottom, the length along the surface is Width and the depth is
                 // Height; left and right swap these.
@@ -87,10 +86,10 @@ namespace Celeste.Mod.ScuffedHelper{
                 Surfaces.Add(Left);
                 // The left surface shifts the fill rectangle 8 pixels right and narrows it by 8,
                 // so the fill does not overlap the side surface.
-                fillRect = base_data.Get<Rectangle>("fill");
+                fillRect = Data.Get<Rectangle>("fill");
                 fillRect.Width -= offsetVal;
                 fillRect.X += offsetVal;
-                base_data["fill"] = fillRect;
+                Data["fill"] = fillRect;
             }
             if (data.Bool("hasBottom", false))
             {
@@ -103,9 +102,9 @@ namespace Celeste.Mod.ScuffedHelper{
                 Surfaces.Add(Right);
                 // Reads the fill again so any change made for the left side is kept; with both
                 // sides, the fill ends up 16 narrower.
-                fillRect = base_data.Get<Rectangle>("fill");
+                fillRect = Data.Get<Rectangle>("fill");
                 fillRect.Width -= offsetVal;
-                base_data["fill"] = fillRect;
+                Data["fill"] = fillRect;
             }
         }
         /// <summary>
@@ -169,9 +168,9 @@ namespace Celeste.Mod.ScuffedHelper{
             private static void Surface_Update(On.Celeste.Water.Surface.orig_Update orig, Surface self)
             {
                 orig.Invoke(self);
-                if (self is CustomSurface)
+                if (self is CustomSurface custom)
                 {
-                    (self as CustomSurface).FixMesh();
+                    custom.FixMesh();
                 }
             }
             public static void Unload(){
@@ -197,7 +196,7 @@ namespace Celeste.Mod.ScuffedHelper{
                     // The delegates return their argument, so the Pop keeps the IL stack as it was
                     // and RayTopColor is still on top.
                     cursor.Emit(Cil.OpCodes.Pop);
-                    cursor.Emit(Cil.OpCodes.Ldloc_S, Byte.Parse("13"));
+                    cursor.Emit(Cil.OpCodes.Ldloc_S, (byte)13);
                     Ray thisRay = null;
                     cursor.EmitDelegate<Func<Ray, Ray>>((r) =>
                     {
@@ -211,8 +210,7 @@ namespace Celeste.Mod.ScuffedHelper{
                         // default ray colour.
                         if (thisObject.GetType() == typeof(CustomSurface) && thisRay != null){
                             DynData<Ray> dyndata = new DynData<Ray>(thisRay);
-                            Color rayColour = dyndata.Get<Color>("RayColour");
-                            return rayColour;
+                            return dyndata.Get<Color>("RayColour");
                         }
                         return c;
                     });
@@ -331,7 +329,7 @@ namespace Celeste.Mod.ScuffedHelper{
             /// </summary>
             public Vector2 GetSide(bool right){
                 Vector2 perp = Calc.Perpendicular(Outwards);
-                if (right == true){
+                if (right){
                     return Position + (perp) * (-Width / 2);
                 }
                 else{
