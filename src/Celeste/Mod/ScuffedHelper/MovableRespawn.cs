@@ -50,11 +50,11 @@ namespace Celeste.Mod.ScuffedHelper{
             Level level = self.Scene as Level;
             PlayerDeadBody deadBody = orig.Invoke(self, direction, evenIfInvincible, registerDeathInStats);
             // Only the first tracked respawn is used when a room has more than one.
-            MovableRespawn moveableRespawn = level.Tracker.GetEntity<MovableRespawn>();
+            MovableRespawn movableRespawn = level.Tracker.GetEntity<MovableRespawn>();
             // Die can return null, for example when it does not kill, and then the death action is
             // left unchanged.
-            if (moveableRespawn != null && deadBody != null){
-                deadBody.DeathAction = moveableRespawn.RespawnPlayer;
+            if (movableRespawn != null && deadBody != null){
+                deadBody.DeathAction = movableRespawn.RespawnPlayer;
             }
             return deadBody;
         }

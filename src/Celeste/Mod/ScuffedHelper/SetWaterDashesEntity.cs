@@ -89,8 +89,8 @@ namespace Celeste.Mod.ScuffedHelper
             }
 
             // Copied first because Render adds and removes particles while the loop runs.
-            List<WaterDashParticle> removeList = new List<WaterDashParticle>(WaterDashParticle.waterDashParticles);
-            foreach (WaterDashParticle particle in removeList)
+            List<WaterDashParticle> particlesToRender = new List<WaterDashParticle>(WaterDashParticle.waterDashParticles);
+            foreach (WaterDashParticle particle in particlesToRender)
             {
                 particle.Render();
             }
@@ -105,9 +105,7 @@ namespace Celeste.Mod.ScuffedHelper
             {
                 for (int i = 0; i < pixelCount; i++)
                 {
-                    Rectangle bounds = self.Collider.Bounds;
                     Random random = new Random();
-                    Vector2 randomPoint = new Vector2(random.Next(bounds.Left, bounds.Right), random.Next(bounds.Top, bounds.Bottom));
                     Color col = new Color(Color.LightSkyBlue.ToVector3() + new Vector3(random.Next(-colourRange, colourRange) / 255f, random.Next(-colourRange, colourRange) / 255f, random.Next(-colourRange, colourRange) / 255f));
                     Level level = self.Scene as Level;
 
